@@ -248,8 +248,8 @@ public class DownloadForm : Form
             long downloadedBytes = 0;
             var stopwatch = Stopwatch.StartNew();
 
-            await using (var contentStream = await response.Content.ReadAsStreamAsync(_cts.Token))
-            await using (var fileStream = new FileStream(installerPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true))
+            using (var contentStream = await response.Content.ReadAsStreamAsync(_cts.Token))
+            using (var fileStream = new FileStream(installerPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true))
             {
                 byte[] buffer = new byte[81920];
                 int bytesRead;
