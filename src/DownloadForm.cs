@@ -134,6 +134,13 @@ public class DownloadForm : Form
         FormClosing += OnFormClosing;
     }
 
+    // Mono's Windows Forms has no Control.LogicalToDeviceUnits: scale by the screen's DPI.
+    private new int LogicalToDeviceUnits(int value)
+    {
+        using var graphics = Graphics.FromHwnd(IntPtr.Zero);
+        return (int)(value * graphics.DpiX / 96);
+    }
+
     private void CenterLabel(Label label, int y)
     {
         label.Location = new Point((ClientSize.Width - label.PreferredWidth) / 2, y);
