@@ -16,8 +16,11 @@ public class DownloadForm : Form
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
         "Valbetra", "downloads");
 
-    private const string FallbackDownloadUrl = "https://downloads.example/ValbetraClientSetup.exe";
-    private const string VersionUrl = "https://downloads.example/version-dev.json";
+    // VALBETRA_DOWNLOAD_SERVER, when set, points the download server's addresses at another host.
+    private static readonly string DownloadServer =
+        Environment.GetEnvironmentVariable("VALBETRA_DOWNLOAD_SERVER") ?? "https://downloads.example";
+    private static readonly string FallbackDownloadUrl = DownloadServer + "/ValbetraClientSetup.exe";
+    private static readonly string VersionUrl = DownloadServer + "/version-dev.json";
     private const string InstallerFileName = "ValbetraClientSetup.exe";
 
     private static readonly Color BackgroundColor = Color.White;
