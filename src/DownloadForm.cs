@@ -354,7 +354,7 @@ public class DownloadForm : Form
             Log($"Installer started with PID {process.Id}");
 
             // Poll progress file from installer
-            string progressFile = @"C:\ProgramData\Valbetra\logs\install_progress.txt";
+            string progressFile = Path.Combine(Path.GetDirectoryName(LogPath)!, "install_progress.txt");
             string lastStatus = "";
             while (!process.HasExited)
             {

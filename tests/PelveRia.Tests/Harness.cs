@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text;
 
 namespace PelveRia.Tests;
 
@@ -11,24 +12,10 @@ namespace PelveRia.Tests;
 /// </summary>
 static class Harness
 {
-    public static readonly string ValbetraDir = Path.Combine(
+    static readonly string ValbetraDir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Valbetra");
     static readonly string LogPath = Path.Combine(ValbetraDir, "logs", "stub.log");
     static readonly string BinDir = AppDomain.CurrentDomain.BaseDirectory;
-
-    /// <summary>The client setup's stand-in, padded to 2 MiB as the form wants at least 1 MiB.</summary>
-    public static byte[] Setup()
-    {
-        byte[] setup = File.ReadAllBytes(Path.Combine(BinDir, "ValbetraClientSetup.exe"));
-        Array.Resize(ref setup, 2 * 1024 * 1024);
-        return setup;
-    }
-
-    public static string Sha256(byte[] data)
-    {
-        using var sha256 = SHA256.Create();
-        return BitConverter.ToString(sha256.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
-    }
 
     public static string FreeServerUrl()
     {
@@ -53,14 +40,25 @@ static class Harness
         return new Server(server, folder);
     }
 
-    /// <summary>version-dev.json as the download server writes it.</summary>
-    public static byte[] VersionInfo(string sha256, string downloadUrl) => System.Text.Encoding.UTF8.GetBytes(
-        $"{{\"windows\":{{\"sha256\":\"{sha256}\",\"downloadUrl\":\"{downloadUrl}\"}}}}");
+    /// <summary>
+    /// Serves the client setup's stand-in under the name, padded to 2 MiB, and a version-dev.json
+    /// that points at it with its SHA-256 upper-cased, or with the given one.
+    /// </summary>
+    public static IDisposable ServeSetup(string url, string name = "ValbetraClientSetup.exe", string? sha256 = null)
+    {
+        byte[] setup = File.ReadAllBytes(Path.Combine(BinDir, "ValbetraClientSetup.exe"));
+        Array.Resize(ref setup, 2 * 1024 * 1024);
+        using var hash = SHA256.Create();
+        sha256 ??= BitConverter.ToString(hash.ComputeHash(setup)).Replace("-", "");
+        return Serve(url, (name, setup), ("version-dev.json", Encoding.UTF8.GetBytes(
+            $"{{\"windows\":{{\"sha256\":\"{sha256}\",\"downloadUrl\":\"{url}/{name}\"}}}}")));
+    }
 
     /// <summary>Runs PelveRia.exe until it exits; whileRunning is called once it has started.</summary>
     public static (int ExitCode, string Log) Run(string serverUrl, string? setupExitCode = null, Action? whileRunning = null)
     {
         File.Delete(LogPath);
+        File.Delete(Path.Combine(ValbetraDir, "logs", "install_progress.txt")); // a cancelled run's
         var psi = new ProcessStartInfo("mono", Path.Combine(BinDir, "PelveRia.exe")) { UseShellExecute = false };
         psi.EnvironmentVariables["VALBETRA_DOWNLOAD_SERVER"] = serverUrl;
         if (setupExitCode != null)
@@ -72,6 +70,7 @@ static class Harness
         if (!program.WaitForExit(60000))
         {
             program.Kill();
+            program.WaitForExit();
         }
         return (program.ExitCode, ReadLog());
     }
