@@ -16,6 +16,7 @@ static class Harness
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Valbetra");
     static readonly string LogPath = Path.Combine(ValbetraDir, "logs", "stub.log");
     static readonly string BinDir = AppDomain.CurrentDomain.BaseDirectory;
+    public static readonly string InstallerPath = Path.Combine(ValbetraDir, "downloads", "ValbetraClientSetup.exe");
 
     public static string FreeServerUrl()
     {
@@ -40,14 +41,21 @@ static class Harness
         return new Server(server, folder);
     }
 
-    /// <summary>
-    /// Serves the client setup's stand-in under the name, padded to 2 MiB, and a version-dev.json
-    /// that points at it with its SHA-256 upper-cased, or with the given one.
-    /// </summary>
-    public static IDisposable ServeSetup(string url, string name = "ValbetraClientSetup.exe", string? sha256 = null)
+    /// <summary>The client setup's stand-in, padded to 2 MiB as the form refuses one under 1 MiB.</summary>
+    public static byte[] Setup()
     {
         byte[] setup = File.ReadAllBytes(Path.Combine(BinDir, "ValbetraClientSetup.exe"));
         Array.Resize(ref setup, 2 * 1024 * 1024);
+        return setup;
+    }
+
+    /// <summary>
+    /// Serves the setup under the name and a version-dev.json that points at it
+    /// with its SHA-256 upper-cased, or with the given one.
+    /// </summary>
+    public static IDisposable ServeSetup(string url, string name = "ValbetraClientSetup.exe", string? sha256 = null)
+    {
+        byte[] setup = Setup();
         using var hash = SHA256.Create();
         sha256 ??= BitConverter.ToString(hash.ComputeHash(setup)).Replace("-", "");
         return Serve(url, (name, setup), ("version-dev.json", Encoding.UTF8.GetBytes(

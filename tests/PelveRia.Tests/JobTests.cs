@@ -52,4 +52,65 @@ public class JobTests
         Assert.Equal(1, exitCode);
         Assert.Contains("User closed window - cancelling download", log);
     }
+
+    [Fact]
+    public void VersionInfo_ItsDownloadUrlIsFollowed_WithoutItTheFallbackSkipsVerification()
+    {
+        string url = FreeServerUrl();
+        using (ServeSetup(url, name: "ValbetraClientSetup-2.0.exe"))
+        {
+            var (exitCode, log) = Run(url);
+            Assert.Equal(0, exitCode);
+            Assert.Contains($"Downloading from: {url}/ValbetraClientSetup-2.0.exe", log);
+        }
+
+        url = FreeServerUrl();
+        using (Serve(url, ("ValbetraClientSetup.exe", Setup())))
+        {
+            var (exitCode, log) = Run(url);
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Warning: Could not fetch version info", log);
+            Assert.Contains("No SHA256 checksum available, will skip verification", log);
+            Assert.Contains($"Downloading from: {url}/ValbetraClientSetup.exe", log);
+        }
+    }
+
+    [Fact]
+    public void Verify_ASmallFileOrAnotherSha256_EndsWithCode1()
+    {
+        string url = FreeServerUrl();
+        using (Serve(url, ("ValbetraClientSetup.exe", new byte[4096])))
+        {
+            var (exitCode, log) = Run(url);
+            Assert.Equal(1, exitCode);
+            Assert.Contains("ERROR: Downloaded file too small: 4096 bytes", log);
+        }
+
+        url = FreeServerUrl();
+        using (ServeSetup(url, sha256: new string('0', 64)))
+        {
+            var (exitCode, log) = Run(url);
+            Assert.Equal(1, exitCode);
+            Assert.Contains("SHA256 checksum mismatch", log);
+            Assert.False(File.Exists(InstallerPath));
+        }
+    }
+
+    [Fact]
+    public void Failures_NoServerOrAnInstallerThatCantStart_EndWithCode1()
+    {
+        var (exitCode, log) = Run(FreeServerUrl());
+        Assert.Equal(1, exitCode);
+        Assert.Contains("Download failed: ", log);
+
+        string url = FreeServerUrl();
+        using (Serve(url, ("ValbetraClientSetup.exe", new byte[2 * 1024 * 1024])))
+        {
+            (exitCode, log) = Run(url);
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Running installer silently...", log);
+            Assert.Contains("ERROR: ", log);
+            Assert.False(File.Exists(InstallerPath));
+        }
+    }
 }
