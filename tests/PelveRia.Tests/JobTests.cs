@@ -14,6 +14,7 @@ public class JobTests
         var (exitCode, log) = Run(url);
 
         Assert.Equal(0, exitCode);
+        Assert.Contains("Download complete: 2097152 bytes", log);
         Assert.Contains("SHA256 verified successfully", log);
         var progress = log.Split('\n').Where(line => line.Contains(" - Progress: "))
             .Select(line => line.Substring(line.IndexOf("Progress: ") + 10).Trim());
