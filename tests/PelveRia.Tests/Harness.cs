@@ -35,9 +35,10 @@ static class Harness
         {
             File.WriteAllBytes(Path.Combine(folder, name), data);
         }
+        int port = new Uri(url).Port;
         var server = Process.Start(new ProcessStartInfo("python3",
-            $"-m http.server {new Uri(url).Port} --bind 127.0.0.1 --directory {folder}") { UseShellExecute = false })!;
-        WaitFor(() => { try { new TcpClient("127.0.0.1", new Uri(url).Port).Close(); return true; } catch { return false; } });
+            $"-m http.server {port} --bind 127.0.0.1 --directory {folder}") { UseShellExecute = false })!;
+        WaitFor(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch { return false; } });
         return new Server(server, folder);
     }
 
