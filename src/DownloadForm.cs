@@ -73,7 +73,8 @@ public class DownloadForm : Form
         };
         try
         {
-            using var stream = Assembly.GetExecutingAssembly()
+            // The image reads from its stream for as long as it lives: leave the stream open.
+            var stream = Assembly.GetExecutingAssembly()
                 .GetManifestResourceStream("PelveRia.master_icon.png");
             if (stream != null)
             {
