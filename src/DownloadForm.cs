@@ -276,8 +276,7 @@ public class DownloadForm : Form
                     {
                         lastUpdate = DateTime.Now;
                         int progress = totalBytes > 0 ? (int)((downloadedBytes * 100) / totalBytes) : 0;
-                        string progressText = $"{progress}%";
-                        UpdateUI("Downloading...", progress, progressText);
+                        UpdateUI("Downloading...", progress, $"{progress}%");
                     }
                 }
 
